@@ -40,6 +40,11 @@ public sealed class NakamaAuthService : IDisposable
         int? port = null,
         string serverKey = null)
     {
+        // CALRETIA_NAKAMA_URL (e.g. http://127.0.0.1:7350) stands in for a host the caller leaves unset.
+        var env = Environment.GetEnvironmentVariable("CALRETIA_NAKAMA_URL");
+        if (string.IsNullOrWhiteSpace(host) && Uri.TryCreate(env?.Trim(), UriKind.Absolute, out var envUri))
+            (scheme, host, port) = (envUri.Scheme, envUri.Host, envUri.Port);
+
         var cleanScheme = string.IsNullOrWhiteSpace(scheme) ? DefaultScheme : scheme.Trim();
         var cleanHost = string.IsNullOrWhiteSpace(host) ? DefaultHost : host.Trim();
         var cleanPort = port.HasValue && port.Value > 0 ? port.Value : DefaultPort;

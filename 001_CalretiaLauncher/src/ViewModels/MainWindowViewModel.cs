@@ -1178,8 +1178,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                 speedLimit,
                 ct,
                 _fileManifest,
-                forceFull: false,
-                patchProgress: patch => Dispatcher.UIThread.Post(() =>
+                forceRepair: false,
+                onPatchProgress: patch => Dispatcher.UIThread.Post(() =>
                 {
                     if (_state == LauncherState.Paused) return;
                     // Indeterminate only when neither a byte total nor a file count is known.

@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
                 FontSize = 9,
                 Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
             };
-            badgeText.Bind(TextBlock.TextProperty, new Binding("Category"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
             if (FindResource(root, "FontExo") is FontFamily badgeFont)
             {
                 badgeText.FontFamily = badgeFont;
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
                 FontSize = 10,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            dateText.Bind(TextBlock.TextProperty, new Binding("Date"));
+            dateText.Bind(TextBlock.TextProperty, new Binding("DateText"));
             if (FindResource(root, "FontTelemetry") is FontFamily dateFont)
             {
                 dateText.FontFamily = dateFont;

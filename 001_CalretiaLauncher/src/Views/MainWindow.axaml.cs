@@ -8,15 +8,17 @@
  */
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using Calretia.Launcher.Models;
 using Calretia.Launcher.ViewModels;
 
 namespace Calretia.Launcher.Views;
 
-public sealed partial class MainWindow : Window
+public sealed partial class MainWindow : Window, IServiceProvider, IRootObjectProvider
 {
     /// <summary>
     /// DispatcherTimer ticks on the UI thread, so the Tick handler can call the view model
@@ -27,6 +29,12 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        FighterDock.ItemTemplate = new FuncDataTemplate<FighterProfile>((_, _) => BuildDockFighterButton());
+        NewsPageTabs.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildNewsPagePanel());
+        NewsPageTabs.ItemTemplate = new FuncDataTemplate<NewsArticleItem>((_, _) => BuildNewsPageTab());
+        // The card builder finds the window, its click handler and resources through this
+        // window's IRootObjectProvider.
+        NewsList.ItemTemplate = new FuncDataTemplate<NewsArticleItem>((_, _) => (Control)XamlClosure_2.Build_4(this));
 
         _newsTimer = new DispatcherTimer
         {
@@ -52,6 +60,10 @@ public sealed partial class MainWindow : Window
     /// null when it is not a MainWindowViewModel.
     /// </summary>
     private MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
+
+    object? IServiceProvider.GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    object IRootObjectProvider.RootObject => this;
+    object IRootObjectProvider.IntermediateRootObject => this;
 
     private async void OnWindowOpened(object? sender, EventArgs e)
     {
