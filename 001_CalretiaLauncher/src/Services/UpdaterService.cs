@@ -1156,7 +1156,7 @@ public sealed class UpdaterService
         WriteCheckpoint(checkpointPath, checkpoint);
     }
 
-    private static async Task DownloadAsync(
+    internal static async Task DownloadAsync(
         HttpClient http,
         Uri uri,
         string destination,
