@@ -28,7 +28,7 @@ public sealed class AtomicInstaller
             onMessage?.Invoke($"Verifying {i + 1}/{staged.Count}: {staged[i].Path}");
             var path = InstallDiff.ToLocalPath(stagingDir, staged[i].Path);
             if (!File.Exists(path)
-                || !string.Equals(await InstallDiff.Sha256Async(path, ct), staged[i].Sha256, StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(await UpdaterService.Sha256Async(path, ct), staged[i].Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"SHA-256 mismatch for {staged[i].Path}; the installed client was left untouched.");
         }
 
@@ -50,6 +50,6 @@ public sealed class AtomicInstaller
         await File.WriteAllTextAsync(Path.Combine(installDir, "version.txt"), manifest.ClientVersion, ct);
         Directory.CreateDirectory(GetMetaDir(installDir));
         await File.WriteAllTextAsync(Path.Combine(GetMetaDir(installDir), "manifest.json"),
-            JsonSerializer.Serialize(manifest, ManifestClient.Json), ct);
+            JsonSerializer.Serialize(manifest, UpdaterService.JsonOptions), ct);
     }
 }

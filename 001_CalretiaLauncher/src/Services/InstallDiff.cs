@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using Calretia.Launcher.Models;
 
@@ -24,7 +23,7 @@ public static class InstallDiff
             if (forceRepair
                 || !File.Exists(local)
                 || new FileInfo(local).Length != file.Size
-                || !string.Equals(await Sha256Async(local, ct), file.Sha256, StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(await UpdaterService.Sha256Async(local, ct), file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 result.ToFetch.Add(file);
                 result.BytesToFetch += file.Size;
@@ -34,7 +33,7 @@ public static class InstallDiff
         var previousPath = Path.Combine(new AtomicInstaller().GetMetaDir(installDir), "manifest.json");
         if (File.Exists(previousPath))
         {
-            var previous = JsonSerializer.Deserialize<ClientFileManifest>(await File.ReadAllTextAsync(previousPath, ct), ManifestClient.Json);
+            var previous = JsonSerializer.Deserialize<ClientFileManifest>(await File.ReadAllTextAsync(previousPath, ct), UpdaterService.JsonOptions);
             var kept = manifest.Files.Select(f => ToLocalPath(installDir, f.Path)).ToHashSet();
             result.Orphans.AddRange(previous?.Files.Select(f => f.Path)
                 .Where(p => !kept.Contains(ToLocalPath(installDir, p))) ?? []);
@@ -46,12 +45,6 @@ public static class InstallDiff
     /// <summary>Manifest paths use '/' whatever the platform.</summary>
     public static string ToLocalPath(string installDir, string relativePath) =>
         Path.Combine(installDir, relativePath.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar));
-
-    internal static async Task<string> Sha256Async(string path, CancellationToken ct)
-    {
-        await using var fs = File.OpenRead(path);
-        return Convert.ToHexString(await SHA256.HashDataAsync(fs, ct)).ToLowerInvariant();
-    }
 }
 
 public sealed class InstallDiffResult

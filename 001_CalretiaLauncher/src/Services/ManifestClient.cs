@@ -11,12 +11,6 @@ namespace Calretia.Launcher.Services;
 /// </summary>
 public sealed class ManifestClient
 {
-    internal static readonly JsonSerializerOptions Json = new()
-    {
-        WriteIndented = true,
-        PropertyNameCaseInsensitive = true,
-    };
-
     /// <summary>
     /// Null when the server publishes no incremental release for the platform, so the caller falls
     /// back to the full-archive entries of version.json.
@@ -29,7 +23,7 @@ public sealed class ManifestClient
             return null;
         response.EnsureSuccessStatusCode();
 
-        var latest = JsonSerializer.Deserialize<ClientLatestInfo>(await response.Content.ReadAsStringAsync(ct), Json);
+        var latest = JsonSerializer.Deserialize<ClientLatestInfo>(await response.Content.ReadAsStringAsync(ct), UpdaterService.JsonOptions);
         return string.IsNullOrWhiteSpace(latest?.ClientVersion) || string.IsNullOrWhiteSpace(latest.FileManifestUrl)
             ? null
             : latest;
@@ -39,7 +33,7 @@ public sealed class ManifestClient
         HttpClient http, string manifestUrl, ClientLatestInfo latest, CancellationToken ct)
     {
         var json = await http.GetStringAsync(new Uri(new Uri(manifestUrl), latest.FileManifestUrl), ct);
-        var manifest = JsonSerializer.Deserialize<ClientFileManifest>(json, Json)
+        var manifest = JsonSerializer.Deserialize<ClientFileManifest>(json, UpdaterService.JsonOptions)
             ?? throw new InvalidDataException("Client file manifest is empty.");
         if (string.IsNullOrWhiteSpace(manifest.ClientVersion))
             manifest.ClientVersion = latest.ClientVersion;

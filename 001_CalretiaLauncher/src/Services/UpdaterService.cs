@@ -39,7 +39,7 @@ public sealed class UpdaterService
     private const string CheckpointFileName = "client.partial.json";
     private const long CheckpointFlushBytes = 2 * 1024 * 1024;
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,
@@ -1227,7 +1227,7 @@ public sealed class UpdaterService
         }
     }
 
-    private static async Task<string> Sha256Async(string path, CancellationToken ct)
+    internal static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
         await using var fs = File.OpenRead(path);
         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(fs, ct);
