@@ -67,6 +67,22 @@ public class UpdateTests
     }
 
     [AvaloniaFact]
+    public async Task A_patch_whose_blob_is_missing_ends_in_error_and_retry()
+    {
+        await using var stub = new Stub();
+        File.Delete(Path.Combine(stub.Release, "client", "blobs", "38f2575fc2c2559eb1769d36b1755ac2d8ec1cbeb0973b88b80cebecbdf19018"));
+        var vm = await stub.SignedIn();
+        var install = vm.PrimaryActionAsync();
+        // The UI thread stays busy, as while it renders, until the blob's 404 has come back.
+        Thread.Sleep(500);
+        await install;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal("RETRY", vm.PrimaryButtonText);
+        Assert.False(vm.IsDownloadingOrPaused);
+        Assert.Equal("Update failed: Response status code does not indicate success: 404 (Not Found).", vm.StatusMessage);
+    }
+
+    [AvaloniaFact]
     public async Task Full_archive_install_ends_ready_and_play_starts_the_game()
     {
         await using var stub = new Stub();

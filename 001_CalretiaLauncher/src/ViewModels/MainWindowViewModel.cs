@@ -1141,7 +1141,8 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
         try
         {
             // InstallAsync always receives an entry; a default-constructed one is passed when the
-            // check returned no platform entry.
+            // check returned no platform entry. The reports are posted at Normal, the priority at
+            // which this method resumes, so none is applied after the outcome below.
             var entry = _platformEntry ?? new PlatformEntry();
             await _updater.InstallAsync(
                 manifestUrl,
@@ -1159,7 +1160,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                         SpeedText = "EXTRACT";
                     else if (phase == LauncherState.Installing)
                         SpeedText = "INSTALL";
-                }),
+                }, DispatcherPriority.Normal),
                 progress => Dispatcher.UIThread.Post(() =>
                 {
                     // While paused, late progress posts are dropped so the paused message is not
@@ -1173,7 +1174,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                         ? $"Updating... {FormatBytes(progress.BytesReceived)} / {FormatBytes(progress.TotalBytes)} ({progress.Percent}%)"
                         : "Updating... " + FormatBytes(progress.BytesReceived);
                     SpeedText = $"{progress.SpeedMbPerSec:0.0} MB/s";
-                }),
+                }, DispatcherPriority.Normal),
                 _pauseGate,
                 speedLimit,
                 ct,
@@ -1188,7 +1189,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
                     StatusMessage = $"Patching {patch.FilesDone}/{patch.FilesTotal} files · {FormatBytes(patch.BytesReceived)}" +
                                     (patch.TotalBytes > 0 ? " / " + FormatBytes(patch.TotalBytes) : string.Empty);
                     SpeedText = $"{patch.SpeedMbPerSec:0.0} MB/s";
-                }));
+                }, DispatcherPriority.Normal));
 
             _incompleteDownload = null;
             // The version is reread from disk rather than taken from the manifest, so the display
