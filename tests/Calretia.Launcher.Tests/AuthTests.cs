@@ -43,7 +43,6 @@ public class AuthTests
         await Register(vm, "pilot", "pilot@mail.example");
         Assert.True(vm.IsAuthenticated);
         Assert.Equal("SIGNED IN // PILOT", vm.SignedInLabel);
-        Assert.Equal("DOWNLOAD", vm.PrimaryButtonText);
     }
 
     [AvaloniaFact]

@@ -118,7 +118,7 @@ public class PipelineTests
         var updater = new UpdaterService();
         var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Path.Combine(stub.Release, "version.json")),
             new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
-        var entry = manifest.Platforms["linux-x64"];
+        var entry = manifest.Platforms[updater.Platform];
         var zip = File.ReadAllBytes(Path.Combine(stub.Release, entry.Url!));
         var dir = TestApp.TempDir("archive");
         var cache = updater.GetDownloadCacheDir(dir);

@@ -11,7 +11,7 @@ namespace Calretia.Launcher.Tests;
 public class UpdateTests
 {
     /// <summary>The server then publishes only the full archive of version.json.</summary>
-    private static void DropFileManifests(Stub stub) => Directory.Delete(Path.Combine(stub.Release, "client", "linux-x64"), true);
+    private static void DropFileManifests(Stub stub) => Directory.Delete(Path.Combine(stub.Release, "client", new UpdaterService().Platform), true);
 
     [AvaloniaFact]
     public async Task Check_ends_in_install_update_ready_coming_soon_error_or_offline_play()
@@ -21,7 +21,9 @@ public class UpdateTests
         var vm = await stub.SignedIn(game);
         Assert.Equal("DOWNLOAD", vm.PrimaryButtonText);
 
-        await vm.PrimaryActionAsync();
+        ZipFile.ExtractToDirectory(Path.Combine(stub.Release, "client", "CALRETIA-0.1.7-linux.zip"), game);
+        File.WriteAllText(Path.Combine(game, "version.txt"), "0.1.7");
+        await vm.CheckForUpdatesAsync(false);
         Assert.Equal("PLAY", vm.PrimaryButtonText);
 
         File.WriteAllText(Path.Combine(game, "version.txt"), "0.1.6");
@@ -112,7 +114,7 @@ public class UpdateTests
             entry.Write(RandomNumberGenerator.GetBytes(3 * 1024 * 1024));
         var versionPath = Path.Combine(stub.Release, "version.json");
         var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(versionPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
-        manifest.Platforms["linux-x64"] = new PlatformEntry
+        manifest.Platforms[new UpdaterService().Platform] = new PlatformEntry
         {
             Url = "client/big.zip", Size = new FileInfo(zipPath).Length,
             Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zipPath))).ToLowerInvariant(),

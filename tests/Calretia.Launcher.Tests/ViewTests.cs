@@ -39,7 +39,6 @@ public class ViewTests
         Assert.Equal("https://game-updates.example/downloads/version.json", saved.ManifestUrl);
         Assert.StartsWith("Saved configuration to ", vm.SettingsFeedback);
 
-        File.WriteAllText(ConfigPath, File.ReadAllText(ConfigPath));
         Environment.SetEnvironmentVariable("CALRETIA_MANIFEST_URL", null);
         var restarted = new ViewModels.MainWindowViewModel();
         Assert.Equal("nyxar", restarted.SelectedFighter.Id);
