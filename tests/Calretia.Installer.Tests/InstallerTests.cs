@@ -1,8 +1,11 @@
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Calretia.Installer.Services;
 using Calretia.Installer.ViewModels;
 using Calretia.Installer.Views;
@@ -28,6 +31,8 @@ public class InstallerTests
 
     private static string Temp(string name) => Directory.CreateDirectory(
         Path.Combine(Path.GetTempPath(), "calretia-installer-tests", name + Guid.NewGuid().ToString("N")[..8])).FullName;
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static MainWindowViewModel Wizard(string dir, bool launch) =>
         new() { InstallDir = dir, LaunchAfterInstall = launch };
@@ -76,24 +81,16 @@ public class InstallerTests
     }
 
     [AvaloniaFact]
-    public async Task Launch_after_install_is_not_repeated_by_the_complete_screen()
+    public async Task Launch_starts_the_installed_launcher_also_after_the_install_started_it()
     {
-        var dir = Temp("launch");
-        var vm = Wizard(dir, launch: true);
+        var vm = Wizard(Temp("launch"), launch: true);
         var closed = 0;
         vm.RequestClose += () => closed++;
         await vm.StartInstallAsync();
-        var started = FakeLauncher(dir);
+        var started = FakeLauncher(vm.InstallDir);
 
         vm.LaunchAndExit();
         Assert.Equal(1, closed);
-        await Task.Delay(300);
-        Assert.False(File.Exists(started));
-
-        var manual = Wizard(Temp("manual"), launch: false);
-        await manual.StartInstallAsync();
-        started = FakeLauncher(manual.InstallDir);
-        manual.LaunchAndExit();
         for (var i = 0; i < 100 && !File.Exists(started); i++)
             await Task.Delay(50);
         Assert.Equal("started\n", File.ReadAllText(started));
@@ -101,22 +98,35 @@ public class InstallerTests
     }
 
     [AvaloniaFact]
-    public async Task A_failed_install_shows_the_error_and_retry_returns_to_setup()
+    public async Task A_failed_install_shows_the_error_and_retry_enables_install_again()
     {
         var file = Path.Combine(Temp("blocked"), "file");
         File.WriteAllText(file, "not a folder");
         var vm = Wizard(Path.Combine(file, "sub"), launch: false);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var install = window.GetLogicalDescendants().OfType<Button>().First(b => b.Content is TextBlock { Text: "INSTALL" });
 
         await vm.StartInstallAsync();
         Assert.Equal(InstallPhase.Error, vm.Phase);
         Assert.NotEmpty(vm.ErrorMessage);
-
         vm.LaunchAndExit();
         Assert.Contains("was not found", vm.ErrorMessage);
 
-        vm.RetrySetup();
-        Assert.True(vm.IsSetupPhase && vm.CanInstall);
+        Click(window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "RETRY")));
+        Assert.True(vm.IsSetupPhase);
         Assert.Equal("", vm.ErrorMessage);
+        var folder = window.GetLogicalDescendants().OfType<TextBox>().First();
+        folder.Text = " ";
+        Assert.False(install.IsEffectivelyEnabled);
+        folder.Text = Temp("retry");
+        Assert.True(install.IsEffectivelyEnabled);
+
+        Click(install);
+        for (var i = 0; i < 100 && !vm.IsCompletePhase; i++)
+            await Task.Delay(50);
+        Assert.True(vm.IsCompletePhase);
+        Assert.Equal(0, InstallService.RunUninstall(silent: true));
     }
 
     [AvaloniaFact]

@@ -71,6 +71,7 @@ public sealed class MainWindowViewModel : System.ComponentModel.INotifyPropertyC
             OnPropertyChanged(nameof(IsCompletePhase));
             OnPropertyChanged(nameof(IsErrorPhase));
             OnPropertyChanged(nameof(CanCloseSafely));
+            OnPropertyChanged(nameof(CanInstall));
         }
     }
 
@@ -99,6 +100,7 @@ public sealed class MainWindowViewModel : System.ComponentModel.INotifyPropertyC
             OnPropertyChanged(nameof(FreeSpaceLabel));
             OnPropertyChanged(nameof(DiskMeta));
             OnPropertyChanged(nameof(TargetPathLabel));
+            OnPropertyChanged(nameof(CanInstall));
         }
     }
 
