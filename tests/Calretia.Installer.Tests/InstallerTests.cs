@@ -116,6 +116,7 @@ public class InstallerTests
         Click(window.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, "RETRY")));
         Assert.True(vm.IsSetupPhase);
         Assert.Equal("", vm.ErrorMessage);
+        Assert.True(install.IsEffectivelyEnabled);
         var folder = window.GetLogicalDescendants().OfType<TextBox>().First();
         folder.Text = " ";
         Assert.False(install.IsEffectivelyEnabled);

@@ -60,8 +60,14 @@ public class AuthTests
         Assert.False(vm.IsAuthenticated);
 
         vm.AuthPassword = "password1";
+        vm.RememberSession = false;
         await vm.SubmitAuthAsync();
         Assert.True(vm.IsAuthenticated);
+        Assert.False(File.Exists(SharedSessionStore.FilePath));
+
+        vm.AuthPassword = "password1";
+        vm.RememberSession = true;
+        await vm.SubmitAuthAsync();
         Assert.True(SharedSessionStore.TryLoad(out var saved));
         Assert.Equal("pilot", saved.Username);
     }

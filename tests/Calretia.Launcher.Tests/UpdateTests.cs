@@ -171,6 +171,10 @@ public class UpdateTests
         stub.NewViewModel();
         var updater = new UpdaterService();
         updater.SaveConfig(new LauncherConfig { InstallDirectory = game });
+        // Only the file manifest is published, with no full archive to fall back to.
+        File.WriteAllText(Path.Combine(stub.Release, "version.json"), """{ "latest": "0.1.7" }""");
+        File.WriteAllText(Path.Combine(stub.Release, "client", updater.Platform, "latest.json"),
+            """{ "clientVersion": "0.1.7", "fileManifestUrl": "client/0.1.7/manifest.json" }""");
 
         Assert.Equal(10, await UpdaterService.RunHeadlessAsync(["--headless", "--check"]));
         Assert.Equal(0, await UpdaterService.RunHeadlessAsync(["--headless", "--no-launch"]));

@@ -701,10 +701,11 @@ public sealed class UpdaterService
                 installDir,
                 (_, msg) => Console.WriteLine(msg),
                 onProgress: null,
-                speedLimitMbPerSec: cfg.DownloadSpeedLimitMb);
+                speedLimitMbPerSec: cfg.DownloadSpeedLimitMb,
+                fileManifest: check.FileManifest);
         }
 
-        if (noLaunch)
+        if (noLaunch || checkOnly)
             return 0;
 
         return service.LaunchGame(installDir, out _) ? 0 : 2;
@@ -1304,9 +1305,9 @@ public sealed class UpdaterService
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                Process.Start("open", target);
+                Process.Start("open", new[] { target });
             else
-                Process.Start("xdg-open", target);
+                Process.Start("xdg-open", new[] { target });
         }
         catch
         {

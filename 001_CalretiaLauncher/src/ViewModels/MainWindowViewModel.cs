@@ -655,7 +655,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             AuthPassword = string.Empty;
             AuthConfirmPassword = string.Empty;
 
-            _ = _rememberSession;
+            // Without Remember Session the session lasts for this run only.
+            if (!_rememberSession)
+                SharedSessionStore.Clear();
 
             // Switches to the signed-in display, then runs the update check with AuthBusy still
             // set; the finally block releases it after the check.
@@ -670,11 +672,13 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Clears the local auth flags and returns to the sign-in display. IsAuthenticated and
-    /// IsUnauthenticated are raised by hand because _isAuthenticated has no property setter.
+    /// Stops a running check or install, clears the local auth flags and returns to the sign-in
+    /// display. IsAuthenticated and IsUnauthenticated are raised by hand because _isAuthenticated
+    /// has no property setter.
     /// </summary>
     public void Logout()
     {
+        CancelDownload();
         _auth.Logout();
         _isAuthenticated = false;
         SignedInUsername = string.Empty;
@@ -1110,7 +1114,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
             // A failed launcher update is shown briefly, then the normal game check continues.
             StatusMessage = "Launcher self-update skipped: " + ex.Message;
             SpeedText = "LAUNCHER v" + self.CurrentVersion;
-            await Task.Delay(900, ct);
+            await Task.Delay(900, CancellationToken.None);
             return false;
         }
     }
