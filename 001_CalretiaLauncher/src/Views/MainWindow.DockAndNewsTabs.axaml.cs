@@ -7,21 +7,13 @@
  * and a missing or mistyped resource only leaves that property at its default.
  */
 namespace Calretia.Launcher.Views {
-    using System.IO.Compression;
-    using System.Net.Http;
-    using System.Net.Http.Headers;
-    using System.Security.Cryptography;
-    using System.Text.Json;
     using Avalonia.Media;
     using Avalonia.Media.Immutable;
-    using Avalonia.Threading;
     using Avalonia.Controls;
     using Avalonia.Controls.Shapes;
     using Avalonia.Data;
-    using Avalonia.Interactivity;
     using Avalonia.Layout;
     using Avalonia;
-    using Avalonia.Markup.Xaml;
     
     
     public sealed partial class MainWindow : Window {
@@ -29,7 +21,7 @@ namespace Calretia.Launcher.Views {
         /// <summary>
         /// Static because, unlike the other builders, it needs no resource lookup on the window.
         /// </summary>
-        private static Control BuildNewsPagePanel() {
+        private static Panel BuildNewsPagePanel() {
             StackPanel panel = new StackPanel();
             // Template priority still lets a local value set later override these values.
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
@@ -89,8 +81,8 @@ namespace Calretia.Launcher.Views {
             Grid.SetColumn(portraitFrame, 0);
             portraitFrame.Width = 38d;
             portraitFrame.Height = 38d;
-            portraitFrame.Background = new ImmutableSolidColorBrush(4278585108u);
-            portraitFrame.BorderBrush = new ImmutableSolidColorBrush(989132538u);
+            portraitFrame.Background = new ImmutableSolidColorBrush(0xFF060714);
+            portraitFrame.BorderBrush = new ImmutableSolidColorBrush(0x3AF4F6FA);
             portraitFrame.BorderThickness = new Thickness(1d, 1d, 1d, 1d);
             // Clipping crops the UniformToFill portrait to the square frame instead of letting it
             // overflow.
@@ -132,7 +124,7 @@ namespace Calretia.Launcher.Views {
                 name.FontFamily = exoFont;
             }
             name.FontSize = 10.5d;
-            name.Foreground = new ImmutableSolidColorBrush(4294967295u);
+            name.Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF);
             labels.Children.Add(name);
             
             return button;

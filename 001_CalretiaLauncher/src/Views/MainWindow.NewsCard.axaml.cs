@@ -10,7 +10,6 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -18,14 +17,14 @@ using Avalonia.Media.Immutable;
 namespace Calretia.Launcher.Views;
 public sealed partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private static class NewsCardBuilder
     {
-        public static object Build_4(System.IServiceProvider e)
+        public static Control Build(IServiceProvider serviceProvider)
         {
             // Root is null when no provider is supplied or its root object is not a MainWindow.
             // The card is still built in that case, but no click handler is attached and resource
             // lookups go straight to the application.
-            var rootProvider = e?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider;
+            var rootProvider = serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider;
             var root = rootProvider?.RootObject as MainWindow;
 
             var button = new Button
@@ -144,8 +143,8 @@ public sealed partial class MainWindow : Window
             }
             textPanel.Children.Add(titleText);
 
-            // The button is returned as object, with the data context left unset so bindings
-            // resolve against whatever item the list assigns.
+            // The data context is left unset so bindings resolve against whatever item the list
+            // assigns.
             return button;
         }
 

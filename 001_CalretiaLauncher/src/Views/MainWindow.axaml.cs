@@ -30,11 +30,11 @@ public sealed partial class MainWindow : Window, IServiceProvider, IRootObjectPr
     {
         InitializeComponent();
         FighterDock.ItemTemplate = new FuncDataTemplate<FighterProfile>((_, _) => BuildDockFighterButton());
-        NewsPageTabs.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildNewsPagePanel());
+        NewsPageTabs.ItemsPanel = new FuncTemplate<Panel?>(() => BuildNewsPagePanel());
         NewsPageTabs.ItemTemplate = new FuncDataTemplate<NewsArticleItem>((_, _) => BuildNewsPageTab());
         // The card builder finds the window, its click handler and resources through this
         // window's IRootObjectProvider.
-        NewsList.ItemTemplate = new FuncDataTemplate<NewsArticleItem>((_, _) => (Control)XamlClosure_2.Build_4(this));
+        NewsList.ItemTemplate = new FuncDataTemplate<NewsArticleItem>((_, _) => NewsCardBuilder.Build(this));
 
         _newsTimer = new DispatcherTimer
         {
