@@ -37,18 +37,18 @@ public sealed partial class AuthView : UserControl
         // Invariant formatting keeps '.' as the decimal separator, which Geometry.Parse needs
         // under cultures that use ','.
         AuthCtaHost.Clip = Avalonia.Media.Geometry.Parse(FormattableString.Invariant(
-            $"M {14},0 L {w},0 L {w},{40} L {w - 14},{54} L 0,{54} L 0,{14} Z"));
+            $"M 14,0 L {w},0 L {w},40 L {w - 14},54 L 0,54 L 0,14 Z"));
         // The outline is inset by 0.5 so a 1 px stroke stays inside the clip.
         if (AuthCtaStroke is not null)
             AuthCtaStroke.Data = Avalonia.Media.Geometry.Parse(FormattableString.Invariant(
-                $"M {14},0.5 L {w - 0.5},0.5 L {w - 0.5},{40} L {w - 14},{53.5} L 0.5,{53.5} L 0.5,{14} Z"));
+                $"M 14,0.5 L {w - 0.5},0.5 L {w - 0.5},40 L {w - 14},53.5 L 0.5,53.5 L 0.5,14 Z"));
         // With w = 420 this yields x = 418.75 and 396, mirroring the fixed top-left bracket.
         if (AuthCtaBracketOuterBr is not null)
             AuthCtaBracketOuterBr.Data = Avalonia.Media.Geometry.Parse(FormattableString.Invariant(
-                $"M {w - 1.25},{30} V {39.5} L {w - 14.5},{52.75} H {w - 24}"));
+                $"M {w - 1.25},30 V 39.5 L {w - 14.5},52.75 H {w - 24}"));
         if (AuthCtaBracketInnerBr is not null)
             AuthCtaBracketInnerBr.Data = Avalonia.Media.Geometry.Parse(FormattableString.Invariant(
-                $"M {w - 6.25},{32} V {37.5} L {w - 16.5},{47.75} H {w - 22}"));
+                $"M {w - 6.25},32 V 37.5 L {w - 16.5},47.75 H {w - 22}"));
     }
 
     private MainWindowViewModel? Vm => DataContext as MainWindowViewModel;
