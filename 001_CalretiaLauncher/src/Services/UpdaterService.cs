@@ -1037,8 +1037,8 @@ public sealed class UpdaterService
             request, HttpCompletionOption.ResponseHeadersRead, ct);
 
         var resume = existing > 0
-            && response.StatusCode == System.Net.HttpStatusCode.PartialContent;
-        if (existing > 0 && response.StatusCode == System.Net.HttpStatusCode.OK)
+            && response.StatusCode == HttpStatusCode.PartialContent;
+        if (existing > 0 && response.StatusCode == HttpStatusCode.OK)
         {
             // Server ignored Range — full body; restart the partial file.
             existing = 0;
@@ -1231,7 +1231,7 @@ public sealed class UpdaterService
     internal static async Task<string> Sha256Async(string path, CancellationToken ct)
     {
         await using var fs = File.OpenRead(path);
-        var hash = await System.Security.Cryptography.SHA256.HashDataAsync(fs, ct);
+        var hash = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
@@ -1283,8 +1283,7 @@ public sealed class UpdaterService
             // CALRETIA.app/Contents/MacOS/CALRETIA
             var macDir = Path.Combine(installDir, "CALRETIA.app", "Contents", "MacOS");
             if (!Directory.Exists(macDir)) return null;
-            var bin = Directory.EnumerateFiles(macDir).FirstOrDefault();
-            return bin;
+            return Directory.EnumerateFiles(macDir).FirstOrDefault();
         }
 
         // linux-x64 / linux-arm64

@@ -1,10 +1,8 @@
 /*
  * Code-behind that builds the control by loading its paired markup of three slanted bars.
  */
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using Avalonia.Media;
 
 namespace Calretia.Installer.Controls;
 
