@@ -36,7 +36,7 @@ namespace Calretia.Launcher.Views {
             button.Classes.Add("calretia-slide-btn");
             // The "active" class is added and removed as IsActive changes, so styles that target
             // calretia-slide-btn with that class can restyle the current tab.
-            StyledElementExtensions.BindClass(button, "active", new Binding("IsActive"), null);
+            button.BindClass("active", new Binding("IsActive"), null);
             button.Click += OnNewsPageClick;
             button.Bind(ContentControl.ContentProperty, new Binding("Title"));
             button.Padding = new Thickness(10d, 0d, 10d, 0d);
@@ -64,7 +64,7 @@ namespace Calretia.Launcher.Views {
         private Control BuildDockFighterButton() {
             Button button = new Button();
             button.Classes.Add("calretia-dock-char");
-            StyledElementExtensions.BindClass(button, "active", new Binding("IsSelected"), null);
+            button.BindClass("active", new Binding("IsSelected"), null);
             button.Click += OnDockFighterClick;
             button.Margin = new Thickness(0d, 0d, 0d, 5d);
             
